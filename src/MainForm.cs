@@ -205,7 +205,7 @@ namespace Launcher
             _exit.Click += delegate { Close(); };
             Controls.Add(_exit);
 
-            for (int i = 0; i < 26; i++) _embers.Add(new Ember());
+            for (int i = 0; i < 26; i++) _embers.Add(new Ember { Y = -11 });
             _tick = new Timer();
             _tick.Interval = 900;
             _tick.Tick += delegate { UpdateCountdown(); StepEmbers(); };
@@ -720,7 +720,7 @@ namespace Launcher
         private void BrandGameWindow()
         {
             Icon brand = Icon;
-            ThreadPool.QueueUserWorkItem(delegate
+            new Thread(delegate()
             {
                 for (int i = 0; i < 240; i++)
                 {
@@ -741,7 +741,7 @@ namespace Launcher
                     catch { }
                     Thread.Sleep(500);
                 }
-            });
+            }).Start();
         }
     }
 }
