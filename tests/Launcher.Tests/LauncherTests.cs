@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
 
@@ -57,8 +58,8 @@ namespace Launcher.Tests
         // Writes launcher.json and starts the stand-in server (unless none).
         private void Serve(string lastSync = "", bool server = true, string patch = "patch")
         {
-            File.WriteAllText(Path.Combine(Here, "launcher.json"), "{\"baseUrl\":\"http://127.0.0.1:" + _port + "/" + patch
-                + "/\",\"gameRoot\":\"" + Client("").Replace("\\", "\\\\") + "\",\"lastSync\":\"" + lastSync + "\"}");
+            Settings settings = new Settings { baseUrl = "http://127.0.0.1:" + _port + "/" + patch + "/", gameRoot = Client(""), lastSync = lastSync };
+            File.WriteAllText(Path.Combine(Here, "launcher.json"), new JavaScriptSerializer().Serialize(settings));
             if (!server) return;
             new Thread(() => UpdateServer.Program.Main(new[] { Path.Combine(_dir, "site"), _port.ToString() })) { IsBackground = true }.Start();
             for (int i = 0; i < 100; i++)
