@@ -217,7 +217,7 @@ namespace Launcher
             _tick.Start();
             UpdateCountdown();
 
-            Shown += delegate { LoadAndCheck(); LoadStatus(); };
+            Shown += delegate { ThreadPool.QueueUserWorkItem(delegate { LoadAndCheck(); }); LoadStatus(); };
         }
 
         private Label MakeChip(string text, int x, int y)
@@ -348,8 +348,8 @@ namespace Launcher
             try
             {
                 using (Bitmap logo = Icon.ToBitmap())
+                using (ImageAttributes ia = new ImageAttributes())
                 {
-                    ImageAttributes ia = new ImageAttributes();
                     ColorMatrix cm = new ColorMatrix();
                     cm.Matrix33 = 0.08f;
                     ia.SetColorMatrix(cm);
@@ -384,13 +384,13 @@ namespace Launcher
             {
                 _settings = Program.LoadSettings();
                 _manifest = Program.FetchManifest(_settings.baseUrl);
-                _version.Text = "версия клиента: " + (_manifest.version ?? "—") + "  ·  лаунчер: 2.1.0";
-                _news.Text = _manifest.news ?? "";
+                Ui(delegate { _version.Text = "версия клиента: " + (_manifest.version ?? "—") + "  ·  лаунчер: 2.1.0"; });
+                Ui(delegate { _news.Text = _manifest.news ?? ""; });
 
                 if (TrySelfUpdate()) return;
 
                 bool needsCheck = _manifest.version != _settings.lastSync;
-                StartWork(needsCheck);
+                Ui(delegate { StartWork(needsCheck); });
             }
             catch (Exception ex)
             {
@@ -449,7 +449,7 @@ namespace Launcher
             psi.WindowStyle = ProcessWindowStyle.Hidden;
             Process.Start(psi);
             Program.Log("self update scheduled, exiting");
-            Close();
+            Ui(Close);
             return true;
         }
 
@@ -727,6 +727,7 @@ namespace Launcher
                     try
                     {
                         foreach (Process p in Process.GetProcessesByName("L2.bin"))
+                        using (p)
                         {
                             IntPtr h = p.MainWindowHandle;
                             if (h == IntPtr.Zero) continue;

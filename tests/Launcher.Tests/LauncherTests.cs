@@ -132,6 +132,18 @@ namespace Launcher.Tests
             WaitFor("Готово. Можно играть.");
         }
 
+        // A server that takes the request and does not answer yet: the window is shown and answers meanwhile.
+        [Fact]
+        public void LoadOnShowLeavesTheWindowAnsweringWhileTheServerIsSlow()
+        {
+            TcpListener slow = new TcpListener(IPAddress.Loopback, _port);
+            slow.Start();
+            Show(server: false);
+            Assert.DoesNotContain("Нет связи с сервером обновлений.", Texts());
+            slow.Stop();
+            WaitFor("Нет связи с сервером обновлений.");
+        }
+
         [Fact]
         public void UpdateOnStartDownloadsRemovesStrayFilesKeepsUserFilesAndSavesLastSync()
         {
