@@ -668,15 +668,13 @@ namespace Launcher
                 using (FileStream dst = new FileStream(tmp, partial ? FileMode.Append : FileMode.Create, FileAccess.Write))
                 {
                     byte[] buf = new byte[81920];
-                    long acc = written;
                     int n;
                     while ((n = src.Read(buf, 0, buf.Length)) > 0)
                     {
                         dst.Write(buf, 0, n);
-                        acc += n;
-                        long shown = fetchedBefore + acc;
-                        string name = f.path;
-                        string status = "Загрузка " + name + "  " + (shown / 1048576L) + " / " + (totalBytes / 1048576L) + " МБ";
+                        written += n;
+                        long shown = fetchedBefore + written;
+                        string status = "Загрузка " + f.path + "  " + (shown / 1048576L) + " / " + (totalBytes / 1048576L) + " МБ";
                         Ui(delegate
                         {
                             _status.Text = status;
