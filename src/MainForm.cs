@@ -700,15 +700,14 @@ namespace Launcher
         {
             string exe = Path.Combine(Root, _manifest != null && !string.IsNullOrEmpty(_manifest.gameExe)
                 ? _manifest.gameExe.Replace('/', Path.DirectorySeparatorChar)
-                : (Path.Combine("system", "l2.exe")));
+                : Path.Combine("system", "l2.exe"));
             if (!File.Exists(exe))
             {
                 SetStatus("Клиент не найден: " + exe + "\nСначала «Проверить файлы».");
                 return;
             }
-            string dir = Path.GetDirectoryName(exe);
             ProcessStartInfo psi = new ProcessStartInfo(exe);
-            psi.WorkingDirectory = dir;
+            psi.WorkingDirectory = Path.GetDirectoryName(exe);
             Process.Start(psi);
             BrandGameWindow();
             Close();
