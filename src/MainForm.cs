@@ -238,10 +238,10 @@ namespace Launcher
             try
             {
                 DateTime now = DateTime.Now;
-                int dow = ((int)DayOfWeek.Sunday - (int)now.DayOfWeek + 7) % 7;
-                DateTime s = now.Date.AddDays(dow).AddHours(16);
-                if (s <= now) s = s.AddDays(7);
-                TimeSpan t = s - now;
+                int daysToSunday = ((int)DayOfWeek.Sunday - (int)now.DayOfWeek + 7) % 7;
+                DateTime siege = now.Date.AddDays(daysToSunday).AddHours(16);
+                if (siege <= now) siege = siege.AddDays(7);
+                TimeSpan t = siege - now;
                 _cd.Text = string.Format("{0}д {1:00}:{2:00}:{3:00}", (int)t.TotalDays, t.Hours, t.Minutes, t.Seconds);
             }
             catch { }
