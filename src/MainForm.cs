@@ -283,7 +283,7 @@ namespace Launcher
                     string json = wc.DownloadString(baseUrl + "status.json");
                     JavaScriptSerializer ser = new JavaScriptSerializer();
                     Dictionary<string, object> d = ser.Deserialize<Dictionary<string, object>>(json);
-                    int plr = d.ContainsKey("online") ? Convert.ToInt32(d["online"]) : 0;
+                    int online = d.ContainsKey("online") ? Convert.ToInt32(d["online"]) : 0;
                     bool loginUp = d.ContainsKey("login") && Convert.ToString(d["login"]) == "up";
                     bool gameUp = d.ContainsKey("game") && Convert.ToString(d["game"]) == "up";
                     Ui(delegate
@@ -292,7 +292,7 @@ namespace Launcher
                         _chipLogin.ForeColor = loginUp ? Color.FromArgb(90, 214, 141) : Color.FromArgb(255, 95, 95);
                         _chipGame.Text = "● МИР";
                         _chipGame.ForeColor = gameUp ? Color.FromArgb(90, 214, 141) : Color.FromArgb(255, 95, 95);
-                        _chipOnline.Text = "ОНЛАЙН " + plr;
+                        _chipOnline.Text = "ОНЛАЙН " + online;
                         _chipOnline.ForeColor = Color.FromArgb(243, 220, 154);
                     });
                 }
