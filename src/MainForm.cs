@@ -384,8 +384,11 @@ namespace Launcher
             {
                 _settings = Program.LoadSettings();
                 _manifest = Program.FetchManifest(_settings.baseUrl);
-                Ui(delegate { _version.Text = "версия клиента: " + (_manifest.version ?? "—") + "  ·  лаунчер: 2.1.0"; });
-                Ui(delegate { _news.Text = _manifest.news ?? ""; });
+                Ui(delegate
+                {
+                    _version.Text = "версия клиента: " + (_manifest.version ?? "—") + "  ·  лаунчер: 2.1.0";
+                    _news.Text = _manifest.news ?? "";
+                });
 
                 if (TrySelfUpdate()) return;
 
